@@ -60,7 +60,7 @@ namespace PlatformInvoke
                     // (512 bytes) and a 4-byte state. The items start after the 8-byte header, so
                     // item 2 begins at 8 + 2 * 532 = 1072. Changing either struct layout means
                     // changing these numbers.
-                    IntPtr pItemList = new IntPtr(pList.ToInt32() + i * 532 + 8);
+                    IntPtr pItemList = new IntPtr(pList.ToInt64() + i * 532 + 8);
                     WLAN_INTERFACE_INFO wii;
                     wii = (WLAN_INTERFACE_INFO)Marshal.PtrToStructure(pItemList, typeof(WLAN_INTERFACE_INFO));
                     InterfaceInfo[i] = wii;
@@ -228,6 +228,8 @@ namespace PlatformInvoke
                 if (WlanEnumInterfaces(clientHandle, IntPtr.Zero, out interfaceList) == ERROR_SUCCESS)
                 {
                     WLAN_INTERFACE_INFO_LIST lstInfo = new WLAN_INTERFACE_INFO_LIST(interfaceList);
+                    foreach (WLAN_INTERFACE_INFO info in lstInfo.InterfaceInfo)
+                        Console.WriteLine(info.strInterfaceDescription + ": " + getStateDescription(info.isState));
                     // The list was copied into managed structs by the constructor, so the native
                     // buffer can be freed here.
                     if (interfaceList != IntPtr.Zero)
