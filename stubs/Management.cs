@@ -45,6 +45,8 @@ namespace System.Management
             // Processors are separated by blank lines.
             foreach (string block in File.ReadAllText("/proc/cpuinfo").Split(new[] { "\n\n" }, StringSplitOptions.RemoveEmptyEntries))
             {
+                if (!block.StartsWith("processor"))
+                    continue;
                 string id = "";
                 foreach (string line in block.Split('\n'))
                 {
@@ -56,12 +58,9 @@ namespace System.Management
                         ? long.Parse(value.Substring(2), NumberStyles.HexNumber).ToString("X")
                         : long.Parse(value).ToString("X");
                 }
-                if (block.StartsWith("processor"))
-                {
-                    ManagementObject mo = new ManagementObject();
-                    mo["ProcessorId"] = id;
-                    moc.Add(mo);
-                }
+                ManagementObject mo = new ManagementObject();
+                mo["ProcessorId"] = id;
+                moc.Add(mo);
             }
             return moc;
         }
