@@ -260,6 +260,7 @@ namespace PlatformInvoke
                 // Field order in WLAN_HOSTED_NETWORK_STATUS must match the native layout for this
                 // copy to read the right fields.
                 WLAN_HOSTED_NETWORK_STATUS WlanHostedNetworkStatus = (WLAN_HOSTED_NETWORK_STATUS)Marshal.PtrToStructure(ppWlanHostedNetworkStatus, typeof(WLAN_HOSTED_NETWORK_STATUS));
+                WlanFreeMemory(ppWlanHostedNetworkStatus);
 
                 tStatus = WlanHostedNetworkStatus.HostedNetworkState;
 
@@ -425,13 +426,14 @@ namespace PlatformInvoke
         /// <summary>
         /// Runs the hosted-network setup in a fixed order: open the handle into the shared field,
         /// init settings, enable, connection settings, key, start. When a step returns nonzero,
-        /// StopAP runs and that native error code is returned. 0 is returned whenever no step
-        /// reported an error, including when the handle could not be opened.
+        /// StopAP runs and that native error code is returned. When the handle can't be opened,
+        /// WlanOpenHandle's error code is returned. 0 is returned when every step succeeded.
         /// </summary>
         public uint StartAP(string inputssid, string inputpassword, int input_connnum)
         {
             uint negotiatedVersion = 0;
-            if (WlanOpenHandle(WLAN_API_VERSION_2_0, IntPtr.Zero, out negotiatedVersion, out handle) == ERROR_SUCCESS)
+            uint opencode = WlanOpenHandle(WLAN_API_VERSION_2_0, IntPtr.Zero, out negotiatedVersion, out handle);
+            if (opencode == ERROR_SUCCESS)
             {
                 WlanHostedNetworkReason reason = new WlanHostedNetworkReason();
                 uint retcode = 0;
@@ -449,6 +451,7 @@ namespace PlatformInvoke
                 // marshals as a 32-bit BOOL, so writing an Int32 1 fills it exactly.
                 Marshal.WriteInt32(pvData, 0, 1);
                 retcode = WlanHostedNetworkSetProperty(handle, WlanHostedNetworkOpcode.wlan_hosted_network_opcode_enable, (uint)size, pvData, out reason, IntPtr.Zero);
+                Marshal.FreeHGlobal(pvData);
 
                 if (retcode != 0)
                 {
@@ -456,18 +459,18 @@ namespace PlatformInvoke
                     return retcode;
                 }
 
-                int ssid_size = inputssid.Length;
-                // Pads with spaces to 32 characters so that GetBytes fills the 32-byte SSID array
-                // that the marshaller expects. SSIDLength keeps the real length, so the padding is
-                // not part of the broadcast name. For "Home", 4 is stored and 28 spaces follow.
-                int supp = 32 - inputssid.Length;
+                int ssid_size = Encoding.Default.GetByteCount(inputssid);
+                // Pads with spaces to 32 bytes so that GetBytes fills the 32-byte SSID array that
+                // the marshaller expects. SSIDLength keeps the real length, so the padding is not
+                // part of the broadcast name. For "Home", 4 is stored and 28 spaces follow.
+                int supp = 32 - ssid_size;
                 for (int i = 0; i < supp; i++)
                 {
                     inputssid += " ";
                 }
                 WlanHostedNetworkConnectionSettings ss = new WlanHostedNetworkConnectionSettings();
                 ss.maxNumberOfPeers = (uint)input_connnum;
-                // Character count taken before padding.
+                // Byte count taken before padding.
                 ss.hostedNetworkSSID.SSIDLength = (uint)ssid_size;
                 ss.hostedNetworkSSID.SSID = Encoding.Default.GetBytes(inputssid);
                 int size1 = Marshal.SizeOf(ss);
@@ -475,16 +478,17 @@ namespace PlatformInvoke
                 IntPtr pvData1 = Marshal.AllocHGlobal(size1);
                 Marshal.StructureToPtr(ss, pvData1, true);
                 retcode = WlanHostedNetworkSetProperty(handle, WlanHostedNetworkOpcode.wlan_hosted_network_opcode_connection_settings, (uint)size1, pvData1, out reason, IntPtr.Zero);
+                Marshal.FreeHGlobal(pvData1);
                 if (retcode != 0)
                 {
                     StopAP();
                     return retcode;
                 }
 
-                // The length counts the trailing NUL and the key is marked as a passphrase, so
-                // "12345678" is sent with length 9. The key is persisted, and the LPStr
-                // marshalling sends it in the ANSI code page.
-                uint pKeyLength = (uint)(inputpassword.Length + 1);
+                // The length counts the key's bytes in the ANSI code page, in which the LPStr
+                // marshalling sends it, and the trailing NUL. The key is marked as a passphrase, so
+                // "12345678" is sent with length 9. The key is persisted.
+                uint pKeyLength = (uint)(Encoding.Default.GetByteCount(inputpassword) + 1);
                 string ppucKeyData = inputpassword + "\0";
                 bool pbIsPassPhrase = true; bool pbPersistent = true;
                 retcode = WlanHostedNetworkSetSecondaryKey(handle, pKeyLength, ppucKeyData, pbIsPassPhrase, pbPersistent, out reason, IntPtr.Zero);
@@ -500,7 +504,7 @@ namespace PlatformInvoke
                     return retcode;
                 }
             }
-            return 0;
+            return opencode;
         }
 
         /// <summary>
@@ -517,6 +521,7 @@ namespace PlatformInvoke
             // 0 is FALSE for the native BOOL enable property.
             Marshal.WriteInt32(pvData, 0, 0);
             WlanHostedNetworkSetProperty(handle, WlanHostedNetworkOpcode.wlan_hosted_network_opcode_enable, (uint)size, pvData, out reason, IntPtr.Zero);
+            Marshal.FreeHGlobal(pvData);
             WlanCloseHandle(handle, IntPtr.Zero);
         }
 

@@ -52,6 +52,8 @@ public class WifiTests : IDisposable
         Assert.Equal(wifi._WLAN_HOSTED_NETWORK_PEER_AUTH_STATE.wlan_hosted_network_peer_state_authenticated, peers[1].PeerAuthState);
         w.StopAP();
         Assert.NotEqual(wifi._WLAN_HOSTED_NETWORK_STATE.wlan_hosted_network_active, Status(out count, out peers));
+        // 12 characters but 36 bytes: longer than the 32 bytes an SSID holds, so the start fails.
+        Assert.Equal(87u, w.StartAP("我的家庭无线网络热点信号", "12345678", 8));
     }
 
     [Fact]
