@@ -92,17 +92,17 @@ namespace PlatformInvoke
                                                         out WlanHostedNetworkReason pFailReason,
                                                         IntPtr pReserved);
 
-        [DllImport("Wlanapi.dll", SetLastError = true)]
+        [DllImport("wlanapi.dll", SetLastError = true)]
         public static extern uint WlanHostedNetworkStartUsing(IntPtr hClientHandle,
                                                             out WlanHostedNetworkReason pFailReason,
                                                             IntPtr pReserved);
 
-        [DllImport("Wlanapi.dll", SetLastError = true)]
+        [DllImport("wlanapi.dll", SetLastError = true)]
         public static extern uint WlanHostedNetworkStopUsing(IntPtr hClientHandle,
                                                             out WlanHostedNetworkReason pFailReason,
                                                             IntPtr pReserved);
 
-        [DllImport("Wlanapi.dll", SetLastError = true)]
+        [DllImport("wlanapi.dll", SetLastError = true)]
         public static extern uint WlanHostedNetworkSetProperty(IntPtr hClientHandle,
                                                             WlanHostedNetworkOpcode OpCode,
                                                             uint dwDataSize,
@@ -110,7 +110,7 @@ namespace PlatformInvoke
                                                             out WlanHostedNetworkReason pFailReason,
                                                             IntPtr pReserved);
 
-        [DllImport("Wlanapi.dll", SetLastError = true)]
+        [DllImport("wlanapi.dll", SetLastError = true)]
         public static extern uint WlanHostedNetworkSetSecondaryKey(IntPtr hClientHandle,
                                                                 uint pKeyLength,
                                                                 [In, MarshalAs(UnmanagedType.LPStr)] String ppucKeyData,
@@ -119,7 +119,7 @@ namespace PlatformInvoke
                                                                 out WlanHostedNetworkReason pFailReason,
                                                                 IntPtr pReserved);
 
-        [DllImport("Wlanapi.dll", SetLastError = true)]
+        [DllImport("wlanapi.dll", SetLastError = true)]
         public static extern UInt32 WlanHostedNetworkQueryStatus([In] IntPtr hClientHandle,
                                                             out IntPtr ppWlanHostedNetworkStatus,
                                                             [In, Out] IntPtr pvReserved);
