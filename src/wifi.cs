@@ -244,7 +244,7 @@ namespace PlatformInvoke
         /// <summary>
         /// Shared by StartAP, StopAP and GetWifiStatus. It stays zero until StartAP opens it.
         /// </summary>
-        private IntPtr handle = new IntPtr(0);
+        private IntPtr handle = IntPtr.Zero;
 
         public uint GetWifiStatus(_WLAN_HOSTED_NETWORK_PEER_STATE[] atMacAddr, out _WLAN_HOSTED_NETWORK_STATE tStatus)
         {
@@ -254,7 +254,7 @@ namespace PlatformInvoke
 
                 // Uses the handle opened by StartAP. Before StartAP has run, the query uses a zero
                 // handle.
-                if (0 != WlanHostedNetworkQueryStatus(handle, out ppWlanHostedNetworkStatus, IntPtr.Zero))
+                if (ERROR_SUCCESS != WlanHostedNetworkQueryStatus(handle, out ppWlanHostedNetworkStatus, IntPtr.Zero))
                     throw new InvalidOperationException("Could not query network status");
 
                 // Field order in WLAN_HOSTED_NETWORK_STATUS must match the native layout for this
@@ -438,7 +438,7 @@ namespace PlatformInvoke
                 WlanHostedNetworkReason reason = new WlanHostedNetworkReason();
                 uint retcode = 0;
                 retcode = WlanHostedNetworkInitSettings(handle, out reason, IntPtr.Zero);
-                if (retcode != 0)
+                if (retcode != ERROR_SUCCESS)
                 {
                     StopAP();
                     return retcode;
@@ -453,7 +453,7 @@ namespace PlatformInvoke
                 retcode = WlanHostedNetworkSetProperty(handle, WlanHostedNetworkOpcode.wlan_hosted_network_opcode_enable, (uint)size, pvData, out reason, IntPtr.Zero);
                 Marshal.FreeHGlobal(pvData);
 
-                if (retcode != 0)
+                if (retcode != ERROR_SUCCESS)
                 {
                     StopAP();
                     return retcode;
@@ -479,7 +479,7 @@ namespace PlatformInvoke
                 Marshal.StructureToPtr(ss, pvData1, true);
                 retcode = WlanHostedNetworkSetProperty(handle, WlanHostedNetworkOpcode.wlan_hosted_network_opcode_connection_settings, (uint)size1, pvData1, out reason, IntPtr.Zero);
                 Marshal.FreeHGlobal(pvData1);
-                if (retcode != 0)
+                if (retcode != ERROR_SUCCESS)
                 {
                     StopAP();
                     return retcode;
@@ -492,13 +492,13 @@ namespace PlatformInvoke
                 string ppucKeyData = inputpassword + "\0";
                 bool pbIsPassPhrase = true; bool pbPersistent = true;
                 retcode = WlanHostedNetworkSetSecondaryKey(handle, pKeyLength, ppucKeyData, pbIsPassPhrase, pbPersistent, out reason, IntPtr.Zero);
-                if (retcode != 0)
+                if (retcode != ERROR_SUCCESS)
                 {
                     StopAP();
                     return retcode;
                 }
                 retcode = WlanHostedNetworkStartUsing(handle, out reason, IntPtr.Zero);
-                if (retcode != 0)
+                if (retcode != ERROR_SUCCESS)
                 {
                     StopAP();
                     return retcode;
