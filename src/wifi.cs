@@ -61,9 +61,7 @@ namespace PlatformInvoke
                     // item 2 begins at 8 + 2 * 532 = 1072. Changing either struct layout means
                     // changing these numbers.
                     IntPtr pItemList = new IntPtr(pList.ToInt64() + i * 532 + 8);
-                    WLAN_INTERFACE_INFO wii;
-                    wii = (WLAN_INTERFACE_INFO)Marshal.PtrToStructure(pItemList, typeof(WLAN_INTERFACE_INFO));
-                    InterfaceInfo[i] = wii;
+                    InterfaceInfo[i] = (WLAN_INTERFACE_INFO)Marshal.PtrToStructure(pItemList, typeof(WLAN_INTERFACE_INFO));
                 }
 
             }
@@ -272,9 +270,9 @@ namespace PlatformInvoke
                     atMacAddr[i] = WlanHostedNetworkStatus.PeerList[i];
                 }
 
-                return (uint)WlanHostedNetworkStatus.dwNumberOfPeers;
+                return WlanHostedNetworkStatus.dwNumberOfPeers;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Any failure, whether a query error, a null array or one too short, is reported
                 // as unavailable with zero peers.
@@ -311,7 +309,7 @@ namespace PlatformInvoke
                 // the mixing chains through the string. The first byte uses 0x9. For bytes 0x41
                 // 0x42 the result is 0x48, then 0x42 ^ 0x48 = 0x0A. Any change here changes every
                 // serial.
-                inputBytes[i] = (byte)((byte)inputBytes[i] ^ preInputByte);
+                inputBytes[i] = (byte)(inputBytes[i] ^ preInputByte);
             }
             // The XORed bytes go back through the machine's ANSI code page and are then hashed as
             // UTF-8. The serial therefore depends on both encodings, and switching either one
@@ -414,7 +412,6 @@ namespace PlatformInvoke
                 if (props.Status == tagNETCON_STATUS.NCS_CONNECTED)
                 {
                     INetSharingConfiguration netSharingConfig = sMgr.get_INetSharingConfigurationForINetConnection(conn);
-                    string adapterName = props.Name;
                     if (netSharingConfig.SharingEnabled == true)
                     {
                         netSharingConfig.DisableSharing();
@@ -436,8 +433,7 @@ namespace PlatformInvoke
             if (opencode == ERROR_SUCCESS)
             {
                 WlanHostedNetworkReason reason = new WlanHostedNetworkReason();
-                uint retcode = 0;
-                retcode = WlanHostedNetworkInitSettings(handle, out reason, IntPtr.Zero);
+                uint retcode = WlanHostedNetworkInitSettings(handle, out reason, IntPtr.Zero);
                 if (retcode != ERROR_SUCCESS)
                 {
                     StopAP();
@@ -886,7 +882,6 @@ namespace PlatformInvoke
             NetworkInterface[] nics = NetworkInterface.GetAllNetworkInterfaces();
             foreach (NetworkInterface adapter in nics)
             {
-                IPInterfaceProperties iface = adapter.GetIPProperties();
                 string name = adapter.Description;
                 if (name.Contains("Virtual WiFi Miniport Adapter"))
                 {
