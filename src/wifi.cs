@@ -341,7 +341,7 @@ namespace PlatformInvoke
             string adapterName = GetDnsOKAdapterNames(website);
             ShareAdapterName = adapterName;
 
-            string miniportname1 = "Microsoft Virtual WiFi Miniport Adapter";
+            string miniportName = "Microsoft Virtual WiFi Miniport Adapter";
             NetSharingManagerClass sMgr = new NetSharingManagerClass();
             INetSharingEveryConnectionCollection econns = sMgr.EnumEveryConnection;
             INetConnectionProps props;
@@ -354,7 +354,7 @@ namespace PlatformInvoke
                     // Matched by exact device name, so an adapter reporting a different name is
                     // not found.
                     if (props.MediaType == tagNETCON_MEDIATYPE.NCM_LAN//当前连接设备类型为无线本地连接
-                        && props.DeviceName == miniportname1)
+                        && props.DeviceName == miniportName)
                     {
                         bExistMiniWifiAdapter = true;
                         INetSharingConfiguration netSharingConfig = sMgr.get_INetSharingConfigurationForINetConnection(conn);
@@ -459,20 +459,20 @@ namespace PlatformInvoke
                 // Pads with spaces to 32 bytes so that GetBytes fills the 32-byte SSID array that
                 // the marshaller expects. SSIDLength keeps the real length, so the padding is not
                 // part of the broadcast name. For "Home", 4 is stored and 28 spaces follow.
-                int supp = 32 - ssid_size;
-                for (int i = 0; i < supp; i++)
+                int padding = 32 - ssid_size;
+                for (int i = 0; i < padding; i++)
                 {
                     inputssid += " ";
                 }
-                WlanHostedNetworkConnectionSettings ss = new WlanHostedNetworkConnectionSettings();
-                ss.maxNumberOfPeers = (uint)input_connnum;
+                WlanHostedNetworkConnectionSettings connectionSettings = new WlanHostedNetworkConnectionSettings();
+                connectionSettings.maxNumberOfPeers = (uint)input_connnum;
                 // Byte count taken before padding.
-                ss.hostedNetworkSSID.SSIDLength = (uint)ssid_size;
-                ss.hostedNetworkSSID.SSID = Encoding.Default.GetBytes(inputssid);
-                int size1 = Marshal.SizeOf(ss);
+                connectionSettings.hostedNetworkSSID.SSIDLength = (uint)ssid_size;
+                connectionSettings.hostedNetworkSSID.SSID = Encoding.Default.GetBytes(inputssid);
+                int size1 = Marshal.SizeOf(connectionSettings);
 
                 IntPtr pvData1 = Marshal.AllocHGlobal(size1);
-                Marshal.StructureToPtr(ss, pvData1, true);
+                Marshal.StructureToPtr(connectionSettings, pvData1, true);
                 retcode = WlanHostedNetworkSetProperty(handle, WlanHostedNetworkOpcode.wlan_hosted_network_opcode_connection_settings, (uint)size1, pvData1, out reason, IntPtr.Zero);
                 Marshal.FreeHGlobal(pvData1);
                 if (retcode != ERROR_SUCCESS)
@@ -822,8 +822,8 @@ namespace PlatformInvoke
 
         public string GetDnsOKAdapterNames(string website)
         {
-            string allDns = "AdapterNames:";
-            string ret = "init value";
+            string adapterNames = "AdapterNames:";
+            string nslookupOutput = "init value";
             Process p = new Process();
             p.StartInfo.FileName = "nslookup.exe";
             // Quotes are removed and the name is wrapped in quotes, so nslookup receives it as one
@@ -839,10 +839,10 @@ namespace PlatformInvoke
             {
                 if (p.Start())
                 {
-                    // Blocks until nslookup closes its output. If the start fails or throws, ret
-                    // stays "init value" and only adapters whose DNS address appears in that text
-                    // can match.
-                    ret = p.StandardOutput.ReadToEnd();//获取解析结果
+                    // Blocks until nslookup closes its output. If the start fails or throws,
+                    // nslookupOutput stays "init value" and only adapters whose DNS address appears
+                    // in that text can match.
+                    nslookupOutput = p.StandardOutput.ReadToEnd();//获取解析结果
                 }
             }
             catch
@@ -864,17 +864,17 @@ namespace PlatformInvoke
                     string dns = iface.DnsAddresses[i].ToString();
                     // nslookup prints the DNS server it used. An adapter counts when any of its
                     // DNS server addresses appears anywhere in that output.
-                    if(ret.Contains(dns))
+                    if(nslookupOutput.Contains(dns))
                     {
                         // An adapter with two matching DNS servers is appended twice. When nothing
                         // matches, only the "AdapterNames:" prefix is returned.
-                        allDns = allDns + adapter.Name + "!";
+                        adapterNames = adapterNames + adapter.Name + "!";
                     }
 
                 }                
             }
 
-            return allDns;
+            return adapterNames;
         }
 
         public void GetShareFlow(ref double flow, ref double speed)
@@ -922,21 +922,21 @@ namespace PlatformInvoke
             NetSharingManagerClass sMgr = new NetSharingManagerClass();
             INetSharingEveryConnectionCollection econns = sMgr.EnumEveryConnection;
             INetConnectionProps props;
-            string miniportname1 = "Microsoft Virtual WiFi Miniport Adapter";
+            string miniportName = "Microsoft Virtual WiFi Miniport Adapter";
             //查找是否存在该名称的虚拟网卡
             int count = econns.Count;
-            IEnumerator rator = econns.GetEnumerator();
-            rator.Reset();
+            IEnumerator enumerator = econns.GetEnumerator();
+            enumerator.Reset();
             // Bounded by both Count and MoveNext, so a collection that shrinks during the walk
             // ends the loop early.
             for (int i = 0; i < count; i++)
             {
-                if (rator.MoveNext() == false)
+                if (enumerator.MoveNext() == false)
                     break;
-                INetConnection conn = (INetConnection)rator.Current;
+                INetConnection conn = (INetConnection)enumerator.Current;
                 props = sMgr.get_NetConnectionProps(conn);
                 if (props.MediaType == tagNETCON_MEDIATYPE.NCM_LAN//当前连接设备类型为无线本地连接
-                    && props.DeviceName == miniportname1)
+                    && props.DeviceName == miniportName)
                 {
                     return true;
                 }
